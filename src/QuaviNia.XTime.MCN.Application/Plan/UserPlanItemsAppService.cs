@@ -6,6 +6,7 @@ using QuaviNia.XTime.Helper;
 using QuaviNia.XTime.MCN.Enum.Plan;
 using QuaviNia.XTime.MCN.Exceptions;
 using QuaviNia.XTime.MCN.Plan.App.Dtos;
+using EnableOrDisable = QuaviNia.XTime.MCN.Enums.Status;
 
 namespace QuaviNia.XTime.MCN.Plan;
 
@@ -104,12 +105,12 @@ public class UserPlanItemsAppService(IUserPlanItemsRepository userPlanItemsRepos
                     {
                         var examQuestionListTemp = examQuestionList.Where(s => s.ExamId == exam.Id).OrderByDescending(s => s.Sort).ToList();
                         var questionDtoListTemp = ObjectMapper.Map<List<ExamQuestions>, List<ExamQuestionDto>>(examQuestionListTemp);
-                        examDto.Questions = questionDtoListTemp;
+                        examDto.ExamQuestions = questionDtoListTemp;
                         foreach (var examQuestion in questionDtoListTemp)
                         {
                             var examQuestionItemListTemp = examQuestionItemList.Where(s => s.QuestionId == examQuestion.Id).OrderByDescending(s => s.Sort).ToList();
                             var examQuestionItemListDto = ObjectMapper.Map<List<ExamQuestionItems>, List<ExamQuestionItemDto>>(examQuestionItemListTemp);
-                            examQuestion.QuestionItems = examQuestionItemListDto;
+                            examQuestion.ExamQuestionItems = examQuestionItemListDto;
                         }
                     }
                 }
