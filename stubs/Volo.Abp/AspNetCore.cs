@@ -58,12 +58,9 @@ namespace Volo.Abp.AspNetCore.Mvc
                         }
                         parameter.BindingInfo = new BindingInfo { BindingSource = source };
                     }
-                    action.Selectors.Clear();
-                    action.Selectors.Add(new SelectorModel
-                    {
-                        AttributeRouteModel = new AttributeRouteModel(new RouteAttribute(template)),
-                        ActionConstraints = { new HttpMethodActionConstraint([verb]) }
-                    });
+                    var selector = action.Selectors[0];
+                    selector.AttributeRouteModel = new AttributeRouteModel(new RouteAttribute(template));
+                    selector.ActionConstraints.Add(new HttpMethodActionConstraint([verb]));
                 }
             }
         }
