@@ -1,6 +1,7 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
+using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Data.Sqlite;
@@ -68,6 +69,12 @@ public class McnHost : WebApplicationFactory<Program>
         await userManager.UpdateAsync(user);
         await userManager.AddToRoleAsync(user, "MCNTeacher");
         return user;
+    }
+
+    /// <summary>The code of the rule a refused call broke.</summary>
+    public static async Task<string> ErrorCodeAsync(HttpResponseMessage response)
+    {
+        return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetProperty("code").GetString();
     }
 
     protected override void Dispose(bool disposing)
