@@ -126,7 +126,7 @@ namespace QuaviNia.XTime.MCN.Plan
                             join planItem in queryablePlanItem on plan.Id equals planItem.PlanId
                             join userPlan in queryableUserPlan on plan.Id equals userPlan.PlanId
                             join userPlanItem in queryableUserPlanItem on planItem.Id equals userPlanItem.ItemId
-                            where userPlan.UserId == userId && plan.AlbumId == planAlbum.Id
+                            where userPlan.UserId == userId && userPlanItem.UserId == userId && plan.AlbumId == planAlbum.Id
                             select new
                             {
                                 Plan = plan,

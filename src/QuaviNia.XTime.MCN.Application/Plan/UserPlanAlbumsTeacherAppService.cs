@@ -90,6 +90,7 @@ namespace QuaviNia.XTime.MCN.Plan
                        where userPlan.AlbumId == id
                        join planItem in queryablePlanItems on plan.Id equals planItem.PlanId
                        join userPlanItem in queryableUserPlanItems on planItem.Id equals userPlanItem.ItemId
+                       where userPlanItem.UserId == userId
                        select new
                        {
                            Plan = plan,
