@@ -235,7 +235,6 @@ public class UserPlanItemsAppService(IUserPlanItemsRepository userPlanItemsRepos
         foreach (var question in questions)
         {
             var questionItemSelected = questionItems.Where(s => s.QuestionId == question.Id
-            && s.IsAnswer == true
             && input.QuestionItems.Contains(s.Id)).ToList();
             if (!questionItemSelected.Any())// 提交的答案必须是选项id，且必须是这个问题下的，且必须是正确的
             {
