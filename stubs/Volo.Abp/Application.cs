@@ -71,9 +71,9 @@ namespace Volo.Abp.Application.Dtos
 {
     public interface IPagedResultRequest
     {
-        int SkipCount { get; set; }
+        int SkipCount { get; }
 
-        int MaxResultCount { get; set; }
+        int MaxResultCount { get; }
     }
 
     public class PagedAndSortedResultRequestDto : IPagedResultRequest
