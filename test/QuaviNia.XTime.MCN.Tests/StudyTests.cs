@@ -213,6 +213,7 @@ public class StudyTests(McnHost host) : IClassFixture<McnHost>
         var query = $"userId={s.StudentId}&groupId={group}&nowTime={day:s}";
 
         var today = await s.Admin.GetFromJsonAsync<ResponseData<TeacherDtos.UserTodayPlanTeacherResponseDto>>($"/api/app/user-plan-teacher-service/get-user-today-plan?{query}");
+        Assert.Equal(ResponseStatus.Success, today.Status);
         var todayPlans = Assert.Single(today.Data.UserTodayPlans).UserTodayPlans;
         Assert.Equal(s.Album.Plans.Select(x => x.Id).Order(), todayPlans.Select(x => x.Id).Order());
         Assert.All(todayPlans, x => Assert.Equal(2, x.UserPlanItems.Count));
@@ -220,6 +221,7 @@ public class StudyTests(McnHost host) : IClassFixture<McnHost>
         Assert.Equal(ResponseStatus.ParamsError, (await s.Admin.GetFromJsonAsync<ResponseData<TeacherDtos.UserTodayPlanTeacherResponseDto>>($"/api/app/user-plan-teacher-service/get-user-today-plan?groupId={group}")).Status);
 
         var plans = await s.Admin.GetFromJsonAsync<ResponseData<TeacherDtos.UserPlanTeacherResponseDto>>($"/api/app/user-plan-teacher-service/get-user-plan?{query}");
+        Assert.Equal(ResponseStatus.Success, plans.Status);
         Assert.All(plans.Data.UserPlans, x => Assert.Equal(2, x.UserPlanItems.Count));
         Assert.Equal(s.Album.Plans.Select(x => x.Id).Order(), plans.Data.UserPlans.Select(x => x.Id).Order());
 

@@ -183,6 +183,7 @@ namespace QuaviNia.XTime.MCN.Plan
                 #endregion
 
                 response.Data = new UserTodayPlanTeacherResponseDto { UserTodayPlans = userTodayPlanListDto };
+                response.Status = ResponseStatus.Success;
                 return response;
             }
             catch (Exception e)
@@ -293,6 +294,7 @@ namespace QuaviNia.XTime.MCN.Plan
                 #endregion
 
                 response.Data = new UserPlanTeacherResponseDto { UserPlans = userPlanListDto };
+                response.Status = ResponseStatus.Success;
                 return response;
             }
             catch (Exception e)
