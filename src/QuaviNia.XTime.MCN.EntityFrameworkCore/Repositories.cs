@@ -33,15 +33,13 @@ namespace QuaviNia.XTime.MCN.EntityFrameworkCore
 
     public class UserInfosRepository(MCNDbContext db, ICurrentUser user) : EfCoreRepository<MCNDbContext, UserInfos, Guid>(db, user), IUserInfosRepository;
 
-    public class UsersRepository(MCNDbContext db, ICurrentUser user) : EfCoreRepository<MCNDbContext, IdentityUser, Guid>(db, user), IUsersRepository;
-
     public class UserAddressesRepository(MCNDbContext db, ICurrentUser user) : EfCoreRepository<MCNDbContext, UserAddresses, Guid>(db, user), IUserAddressesRepository;
 
     public class UserRelationshipsRepository(MCNDbContext db, ICurrentUser user) : EfCoreRepository<MCNDbContext, UserRelationships, Guid>(db, user), IUserRelationshipsRepository;
 
     public class MysteryCodesRepository(MCNDbContext db, ICurrentUser user) : EfCoreRepository<MCNDbContext, MysteryCodes, Guid>(db, user), IMysteryCodesRepository;
 
-    public class IdentityUserRepository(MCNDbContext db, ICurrentUser user) : EfCoreRepository<MCNDbContext, IdentityUser, Guid>(db, user), IIdentityUserRepository
+    public class IdentityUserRepository(MCNDbContext db, ICurrentUser user) : EfCoreRepository<MCNDbContext, IdentityUser, Guid>(db, user), IIdentityUserRepository, IUsersRepository
     {
         public Task<List<IdentityUser>> GetListAsync(string sorting = null, int maxResultCount = int.MaxValue, int skipCount = 0, string phoneNumber = null)
         {
