@@ -24,8 +24,9 @@ namespace QuaviNia.XTime.MCN.EntityFrameworkCore
             builder.Entity<IdentityUser>(user =>
             {
                 user.HasMany(x => x.Roles).WithOne().HasForeignKey(x => x.UserId);
+                // An entry set to null is left out, so it reads back as absent, as the ContainsKey guards of the readers expect.
                 user.Property(x => x.ExtraProperties).HasConversion(
-                    x => JsonSerializer.Serialize(x, (JsonSerializerOptions)null),
+                    x => JsonSerializer.Serialize(x.Where(e => e.Value != null).ToDictionary(e => e.Key, e => e.Value), (JsonSerializerOptions)null),
                     x => JsonSerializer.Deserialize<Dictionary<string, object>>(x, (JsonSerializerOptions)null),
                     new ValueComparer<Dictionary<string, object>>(
                         (a, b) => JsonSerializer.Serialize(a, (JsonSerializerOptions)null) == JsonSerializer.Serialize(b, (JsonSerializerOptions)null),

@@ -81,6 +81,9 @@ public class UserTests(McnHost host) : IClassFixture<McnHost>
         Assert.Equal(("Li Lei", Sex.Female, "avatar.png"), (profile.UserName, profile.Sex, profile.Avatar));
         Assert.Equal(("Road 2", "13910000007"), (profile.UserAddressInfo.Address, profile.UserAddressInfo.Mobile));
         Assert.Equal(inviterId, profile.RecommendId);
+
+        (await student.PutAsJsonAsync("/api/app/users/update-student-app", new UpdateStudentAppRequestDto { TeacherId = teacherUser.Id, Name = "Li", DouYinId = "dy1" })).EnsureSuccessStatusCode();
+        Assert.Null((await student.GetFromJsonAsync<StudentAppResponseDto>("/api/app/users/get-student")).Avatar);
     }
 
     [Fact]
