@@ -21,7 +21,7 @@ using (var scope = app.Services.CreateScope())
 {
     scope.ServiceProvider.GetRequiredService<MCNDbContext>().Database.EnsureCreated();
     var roleManager = scope.ServiceProvider.GetRequiredService<RoleManager<IdentityRole>>();
-    foreach (var roleName in new[] { "MCNStudent", "MCNTeacher" })
+    foreach (var roleName in new[] { "MCNStudent", "MCNTeacher", "admin" })
     {
         if (!await roleManager.RoleExistsAsync(roleName))
         {

@@ -71,6 +71,14 @@ public class McnHost : WebApplicationFactory<Program>
         return user;
     }
 
+    /// <summary>Gives a registered user the back office's role <c>admin</c> (data, as the back office would).</summary>
+    public async Task MakeAdminAsync(string phone)
+    {
+        using var scope = Services.CreateScope();
+        var userManager = scope.ServiceProvider.GetRequiredService<IdentityUserManager>();
+        await userManager.AddToRoleAsync(await userManager.Users.SingleAsync(x => x.PhoneNumber == phone), "admin");
+    }
+
     /// <summary>The code of the rule a refused call broke.</summary>
     public static async Task<string> ErrorCodeAsync(HttpResponseMessage response)
     {

@@ -70,7 +70,7 @@ public class PlanTests(McnHost host) : IClassFixture<McnHost>
     [Fact]
     public async Task Admin_sets_an_items_exam_and_reads_it_back_highest_sort_first()
     {
-        var (admin, _, _) = await UsersAsync("1392000002");
+        var (admin, student, studentId) = await UsersAsync("1392000002");
         var album = await host.CreateAlbumAsync(admin, planCount: 1);
         var exam = album.Exams[0];
         Assert.Equal((album.ExamItems[0].Id, 6m), (exam.PlanItemId, exam.QualifiedScore));
@@ -85,6 +85,27 @@ public class PlanTests(McnHost host) : IClassFixture<McnHost>
         var replaced = await admin.GetFromJsonAsync<ExamsDto>($"/api/app/exams-admin/get?itemId={album.ExamItems[0].Id}");
         Assert.Equal((exam.Id, "Final", "Only", "Yes"), (replaced.Id, replaced.Title, Assert.Single(replaced.Questions).Title, Assert.Single(replaced.Questions[0].Items).Title));
         Assert.Equal("MCN:DataNotExists", await McnHost.ErrorCodeAsync(await admin.GetAsync($"/api/app/exams-admin/get?itemId={album.Courses[0].Id}")));
+
+        // A question with no options yet is still part of the exam.
+        (await admin.PutAsJsonAsync($"/api/app/exams-admin/update?itemId={album.ExamItems[0].Id}", new ExamsCreateDto
+        {
+            Title = "Open", Status = Status.Enable, Questions = [new ExamsDtoQuestion { Title = "Say", Status = Status.Enable, Items = [] }]
+        })).EnsureSuccessStatusCode();
+        var open = await admin.GetFromJsonAsync<ExamsDto>($"/api/app/exams-admin/get?itemId={album.ExamItems[0].Id}");
+        Assert.Equal(("Say", null), (Assert.Single(open.Questions).Title, open.Questions[0].Items));
+        (await admin.PostAsJsonAsync("/api/app/user-plan-albums-admin/insert", new UserPlanAlbumsCreateRequestDto { UserId = studentId, AlbumIds = [album.Id] })).EnsureSuccessStatusCode();
+        var query = $"userId={studentId}&id={album.ExamItems[0].Id}";
+        foreach (var route in new[] { "user-plans-admin", "user-plans-teacher" })
+        {
+            var info = await admin.GetFromJsonAsync<TeacherDtos.UserPlanItemInfoTeacherResponseDto>($"/api/app/{route}/get-user-plan-item-info?{query}");
+            Assert.Equal("Say", Assert.Single(Assert.Single(info.Exams).ExamQuestions).Title);
+        }
+        var teacherService = await admin.GetFromJsonAsync<ResponseData<TeacherDtos.UserPlanItemInfoTeacherResponseDto>>($"/api/app/user-plan-teacher-service/get-user-plan-item-info?{query}");
+        Assert.Equal("Say", Assert.Single(Assert.Single(teacherService.Data.Exams).ExamQuestions).Title);
+        var own = await student.GetFromJsonAsync<ResponseData<Plan.App.Dtos.UserPlanItemInfoResponseDto>>($"/api/app/user-plan/get-user-plan-item-info?id={album.ExamItems[0].Id}");
+        Assert.Equal("Say", Assert.Single(Assert.Single(own.Data.Exams).ExamQuestions).Title);
+        var item = await student.GetFromJsonAsync<Plan.App.Dtos.UserPlanItemInfoResponseDto>($"/api/app/user-plan-items/get-user-plan-item-info/{album.ExamItems[0].Id}");
+        Assert.Equal("Say", Assert.Single(item.Exam.ExamQuestions).Title);
     }
 
     [Fact]
@@ -138,6 +159,8 @@ public class PlanTests(McnHost host) : IClassFixture<McnHost>
         Assert.Equal([UserPlanStatus.Active, UserPlanStatus.NotActive], plan1.Items.Select(x => x.Status));
         var finished = await admin.GetFromJsonAsync<UserPlanResponseDto>($"/api/app/user-plan-albums-admin/get-user-plan/{userPlanAlbumId}?status={(int)UserPlanStatus.Finish}");
         Assert.Equal(album.Plans[1].Id, Assert.Single(finished.UserPlans).Id);
+        var byDefault = await admin.GetFromJsonAsync<UserPlanResponseDto>($"/api/app/user-plan-albums-admin/get-user-plan/{userPlanAlbumId}");
+        Assert.Equal(album.Plans[1].Id, Assert.Single(byDefault.UserPlans).Id);
 
         var teacherView = await admin.GetFromJsonAsync<Plan.Dtos.Teacher.UserPlanResponseDto>($"/api/app/user-plan-albums-teacher/get-user-plan/{album.Id}?userId={studentId}");
         Assert.Equal((album.Id, "Album"), (teacherView.AlbumId, teacherView.PlanAlbum.Title));

@@ -101,7 +101,10 @@ public class StudyTests(McnHost host) : IClassFixture<McnHost>
         var (album, plans, items) = await ProgressAsync(s.StudentId);
         Assert.Equal((UserPlanStatus.Active, 50m), (plans[0].Status, plans[0].CompletePercent));
         Assert.Equal((UserPlanStatus.Finish, 100m, 42m), items.Where(x => x.ItemId == s.Album.Courses[0].Id).Select(x => (x.Status, x.CompletePercent, x.ViewDuration)).Single());
+        await FinishAsync(s.Album.Courses[0].Id);
+        Assert.Equal(50m, (await ProgressAsync(s.StudentId)).Plans[0].CompletePercent);
 
+        await FinishAsync(s.Album.ExamItems[0].Id);
         await FinishAsync(s.Album.ExamItems[0].Id);
         (album, plans, _) = await ProgressAsync(s.StudentId);
         Assert.Equal((UserPlanStatus.Finish, 100m), (plans[0].Status, plans[0].CompletePercent));
@@ -188,6 +191,8 @@ public class StudyTests(McnHost host) : IClassFixture<McnHost>
     public async Task Teacher_follows_a_students_day_and_plans_reads_an_item_and_marks_it_finished()
     {
         var s = await StudyingAsync("1393000007");
+        var classmateId = (await (await host.StudentAsync("13930000072")).GetFromJsonAsync<StudentAppResponseDto>("/api/app/users/get-student")).UserId;
+        (await s.Admin.PostAsJsonAsync("/api/app/user-plan-albums-admin/insert", new UserPlanAlbumsCreateRequestDto { UserId = classmateId, AlbumIds = [s.Album.Id] })).EnsureSuccessStatusCode();
         var group = Guid.NewGuid();
         var day = new DateTime(2026, 12, 11, 10, 0, 0);
         using (var scope = host.Services.CreateScope())
@@ -229,11 +234,11 @@ public class StudyTests(McnHost host) : IClassFixture<McnHost>
         Assert.Equal((ResponseStatus.Success, true), (info.Status, info.Data.IsExam));
         Assert.Equal(3, Assert.Single(info.Data.Exams).ExamQuestions.SelectMany(x => x.ExamQuestionItems).Count(x => x.IsAnswer));
 
-        var marked = await (await s.Admin.PutAsJsonAsync("/api/app/user-plan-teacher-service/update-user-plan-item-status", new TeacherDtos.UserPlanItemStatusUpdateTeacherRequestDto
-        {
-            Id = s.Album.Courses[0].Id, UserId = s.StudentId, CompletePercent = 100, ViewDuration = 60
-        })).Content.ReadFromJsonAsync<ResponseData<TeacherDtos.UserPlanItemStatusUpdateTeacherResponseDto>>();
+        var mark = new TeacherDtos.UserPlanItemStatusUpdateTeacherRequestDto { Id = s.Album.Courses[0].Id, UserId = s.StudentId, CompletePercent = 100, ViewDuration = 60 };
+        var marked = await (await s.Admin.PutAsJsonAsync("/api/app/user-plan-teacher-service/update-user-plan-item-status", mark))
+            .Content.ReadFromJsonAsync<ResponseData<TeacherDtos.UserPlanItemStatusUpdateTeacherResponseDto>>();
         Assert.Equal((ResponseStatus.Success, true), (marked.Status, marked.Data.Result));
+        (await s.Admin.PutAsJsonAsync("/api/app/user-plan-teacher-service/update-user-plan-item-status", mark)).EnsureSuccessStatusCode();
         var (_, userPlans, items) = await ProgressAsync(s.StudentId);
         Assert.Equal((UserPlanStatus.Finish, 60m), items.Where(x => x.ItemId == s.Album.Courses[0].Id).Select(x => (x.Status, x.ViewDuration)).Single());
         Assert.Equal(50m, userPlans[0].CompletePercent);

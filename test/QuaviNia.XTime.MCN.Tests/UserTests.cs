@@ -46,6 +46,8 @@ public class UserTests(McnHost host) : IClassFixture<McnHost>
         await host.StudentAsync("13910000005");
         await host.MakeTeacherAsync("13910000004", "Paging Zhao");
         await host.MakeTeacherAsync("13910000005", "Paging Qian");
+        await host.StudentAsync("13910000013");
+        await host.MakeTeacherAsync("13910000013", null);
         var page = await student.GetFromJsonAsync<PagedResultDto<TeacherPageResponseDto>>("/api/app/users/get-teacher-page?keyword=Paging&pageIndex=2&pageSize=1");
         Assert.Equal(2, page.TotalCount);
         Assert.Single(page.Items);
@@ -103,8 +105,10 @@ public class UserTests(McnHost host) : IClassFixture<McnHost>
     public async Task Back_office_pages_reads_and_updates_a_student()
     {
         var admin = await host.StudentAsync("13910000020");
+        await host.MakeAdminAsync("13910000020");
         var student = await host.StudentAsync("13910000021");
         var studentId = (await student.GetFromJsonAsync<StudentAppResponseDto>("/api/app/users/get-student")).UserId;
+        Assert.Equal(HttpStatusCode.Forbidden, (await student.GetAsync("/api/app/users-admin/get-student-page")).StatusCode);
         await host.StudentAsync("13910000022");
         var teacher = await host.MakeTeacherAsync("13910000022", "Teacher Wu");
         (await admin.PutAsJsonAsync($"/api/app/users-admin/update-student/{studentId}", new AdminDtos.UpdateStudentRequestDto

@@ -65,9 +65,10 @@ public class ExamsAdminAppService : MCNAppService, IExamsAdminAppService
             var questions = await _examQuestionsRepository.GetQueryableAsync();
             var items = await _examQuestionItemsRepository.GetQueryableAsync();
 
-            var itemList = (from item in items
-                            join question in questions
-                             on item.QuestionId equals question.Id
+            var itemList = (from question in questions
+                            join item in items
+                             on question.Id equals item.QuestionId into questionItems
+                            from item in questionItems.DefaultIfEmpty()
                             where question.ExamId == exam.Id
                             select new
                             {

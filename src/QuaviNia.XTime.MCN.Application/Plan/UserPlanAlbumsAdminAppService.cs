@@ -77,7 +77,7 @@ namespace QuaviNia.XTime.MCN.Plan
                         select new { UserPlan = up, Plan = p, UserPlanItem = ui, PlanItem = pi };
 
             var itemList = query.Where(s => s.Plan.AlbumId == userPlanAlbum.AlbumId && s.UserPlan.UserPlanAlbumId == id)
-                .WhereIf((input.Status ?? UserPlanStatus.Finish) == UserPlanStatus.Finish, s => s.UserPlan.Status == input.Status)
+                .WhereIf((input.Status ?? UserPlanStatus.Finish) == UserPlanStatus.Finish, s => s.UserPlan.Status == UserPlanStatus.Finish)
                 .WhereIf((input.Status ?? UserPlanStatus.Finish) == UserPlanStatus.UnFinshed, s => s.UserPlan.Status == UserPlanStatus.Active || s.UserPlan.Status == UserPlanStatus.NotActive)
             .ToList();
             if (itemList.Count <= 0)

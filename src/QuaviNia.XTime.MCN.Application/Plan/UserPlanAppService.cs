@@ -336,7 +336,7 @@ namespace QuaviNia.XTime.MCN.Plan
                                                         .Where(s => examQuestionIdList.Contains(s.QuestionId))
                                                         .OrderBy(s => s.Sort)
                                                         .ToList();
-                            if (examQuestionItemList.Any())
+                            if (examQuestionItemList != null)
                             {
                                 foreach (var exam in examsListDto)
                                 {
@@ -424,9 +424,9 @@ namespace QuaviNia.XTime.MCN.Plan
                 }
 
                 var userPlanCount = userPlanQueryable.Count(s => s.UserId == userId && s.AlbumId == userPlanItemModel.AlbumId);
-                var userPlanFinishCount = userPlanQueryable.Count(s => s.UserId == userId && s.AlbumId == userPlanItemModel.AlbumId && s.Status == UserPlanStatus.Finish);
+                var userPlanFinishCount = userPlanQueryable.Count(s => s.UserId == userId && s.AlbumId == userPlanItemModel.AlbumId && s.Status == UserPlanStatus.Finish && s.Id != userPlanModel.Id);
                 var userPlanItemCount = userPlanItemQueryable.Count(s => s.UserId == userId && s.AlbumId == userPlanItemModel.AlbumId && s.PlanId == userPlanItemModel.PlanId);
-                var userPlanItemFinishCount = userPlanItemQueryable.Count(s => s.UserId == userId && s.AlbumId == userPlanItemModel.AlbumId && s.PlanId == userPlanItemModel.PlanId && s.Status == UserPlanStatus.Finish);
+                var userPlanItemFinishCount = userPlanItemQueryable.Count(s => s.UserId == userId && s.AlbumId == userPlanItemModel.AlbumId && s.PlanId == userPlanItemModel.PlanId && s.Status == UserPlanStatus.Finish && s.Id != userPlanItemModel.Id);
 
                 userPlanItemModel.SetStatus(UserPlanStatus.Finish);
                 userPlanItemModel.SetCompletePercent(input.CompletePercent);

@@ -101,7 +101,7 @@ public class UserPlanItemsAppService(IUserPlanItemsRepository userPlanItemsRepos
                                               .Where(s => examQuestionIdList.Contains(s.QuestionId))
                                               .OrderByDescending(s => s.Sort)
                                               .ToList();
-                    if (examQuestionItemList.Any())
+                    if (examQuestionItemList != null)
                     {
                         var examQuestionListTemp = examQuestionList.Where(s => s.ExamId == exam.Id).OrderByDescending(s => s.Sort).ToList();
                         var questionDtoListTemp = ObjectMapper.Map<List<ExamQuestions>, List<ExamQuestionDto>>(examQuestionListTemp);

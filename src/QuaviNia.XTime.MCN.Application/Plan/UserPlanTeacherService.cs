@@ -274,7 +274,7 @@ namespace QuaviNia.XTime.MCN.Plan
                 var planItemList = await _planItemsRepository.GetQueryableAsync();
 
                 //join库表一起查
-                var userPlanItemDtoTemp = userPlanItemInfoList.
+                var userPlanItemDtoTemp = userPlanItemInfoList.Where(s => s.UserId == userId).
                     Join(planItemList, x => x.ItemId, y => y.Id, (x, y) => new { UserPlanItemModel = x, PlanItemModel = y })
                     .OrderBy(s => s.PlanItemModel.Sort)
                     .Select(s => s.UserPlanItemModel);
@@ -374,7 +374,7 @@ namespace QuaviNia.XTime.MCN.Plan
                                 .Where(s => examQuestionIdList.Contains(s.QuestionId))
                                 .OrderBy(s => s.Sort).ToList();
                             
-                            if (examQuestionItemList != null && examQuestionItemList.Any())
+                            if (examQuestionItemList != null)
                             {
                                 foreach (var exam in examsListDto)
                                 {
@@ -482,18 +482,18 @@ namespace QuaviNia.XTime.MCN.Plan
                     return response;
                 }
 
-                //获取数量(注)：当前计划项已状态为完成
+                //获取数量(注)：已完成数量不计当前计划项和当前计划
                 //专辑下全部数量
                 var userPlanCount = userPlanQueryable.Count(s => s.UserId == userId && s.AlbumId == userPlanItemModel.AlbumId);
                 //专辑下已完成数量
                 var userPlanFinishCount = userPlanQueryable.Count(s => s.UserId == userId && s.AlbumId == userPlanItemModel.AlbumId 
-                && s.Status == UserPlanStatus.Finish);
+                && s.Status == UserPlanStatus.Finish && s.Id != userPlanModel.Id);
                 //计划下全部数量
                 var userPlanItemCount = userPlanItemQueryable.Count(s => s.UserId == userId && s.AlbumId == userPlanItemModel.AlbumId 
                 && s.PlanId == userPlanItemModel.PlanId);
                 //计划下已完成数量
                 var userPlanItemFinishCount = userPlanItemQueryable.Count(s => s.UserId == userId && s.AlbumId == userPlanItemModel.AlbumId 
-                && s.PlanId == userPlanItemModel.PlanId && s.Status == UserPlanStatus.Finish);
+                && s.PlanId == userPlanItemModel.PlanId && s.Status == UserPlanStatus.Finish && s.Id != userPlanItemModel.Id);
 
                 #endregion
 

@@ -88,7 +88,7 @@ namespace QuaviNia.XTime.MCN.Plan
                         var examQuestionItemList = examQuestionItemQueryable.Where(s => examQuestionIdList.Contains(s.QuestionId)).OrderBy(s => s.Sort)
                             .ToList();
 
-                        if (examQuestionItemList.Any())
+                        if (examQuestionItemList != null)
                         {
                             foreach (var exam in examsListDto)
                             {

@@ -186,7 +186,7 @@ namespace QuaviNia.XTime.MCN.Plan
                     {
                         var examQuestionIdList = examQuestionList.Select(s => s.Id);
                         var examQuestionItemList = (await _examQuestionItemsRepository.GetQueryableAsync().ConfigureAwait(false)).Where(s => examQuestionIdList.Contains(s.QuestionId)).OrderBy(s => s.Sort).ToList();
-                        if (examQuestionItemList.Any())
+                        if (examQuestionItemList != null)
                         {
                             foreach (var exam in examsListDto)
                             {

@@ -15,7 +15,7 @@ using QuaviNia.XTime.MCN.Enum;
 
 namespace QuaviNia.XTime.MCN.User
 {
-    [Authorize]
+    [Authorize(Roles = "admin")]
     public class UsersAdminAppService : ApplicationService, IUsersAdminAppService
     {
         private readonly IUserInfosRepository _userInfosRepository;

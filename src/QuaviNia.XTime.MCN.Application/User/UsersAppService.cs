@@ -63,7 +63,7 @@ namespace QuaviNia.XTime.MCN.User
 
             var users = await _identityUserRepository.GetListByNormalizedRoleNameAsync("MCNTEACHER");
 
-            users = users.WhereIf(!string.IsNullOrEmpty(input.Keyword), x => x.UserName.Contains(input.Keyword) || x.Name.Contains(input.Keyword)).ToList();
+            users = users.WhereIf(!string.IsNullOrEmpty(input.Keyword), x => x.UserName.Contains(input.Keyword) || x.Name?.Contains(input.Keyword) == true).ToList();
 
             var skip = (input.PageIndex - 1) * input.PageSize;
             skip = skip > 0 ? skip : 0;
