@@ -1,5 +1,6 @@
 using QuaviNia.XTime.Site.Common;
 using QuaviNia.XTime.Site.User.App.Dtos;
+using Volo.Abp;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Domain.Entities.Auditing;
 using Volo.Abp.Domain.Repositories;
@@ -52,7 +53,9 @@ namespace QuaviNia.XTime.Site.User
 
         public async Task UpdateUserAddressesAsync(Guid id, UserAddressesUpdateDto input)
         {
-            await userAddressesRepository.UpdateAsync(Set(await userAddressesRepository.FindAsync(id), input));
+            var address = await userAddressesRepository.FirstOrDefaultAsync(x => x.Id == id && x.CreatorId == CurrentUser.Id)
+                          ?? throw new BusinessException("Site:UserAddressNotExists", $"{nameof(id)}: the current user has no such address.");
+            await userAddressesRepository.UpdateAsync(Set(address, input));
         }
 
         private static UserAddresses Set(UserAddresses address, UserAddressesCreateDto input)
