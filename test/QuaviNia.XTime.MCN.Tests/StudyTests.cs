@@ -101,9 +101,11 @@ public class StudyTests(McnHost host) : IClassFixture<McnHost>
         var (album, plans, items) = await ProgressAsync(s.StudentId);
         Assert.Equal((UserPlanStatus.Active, 50m), (plans[0].Status, plans[0].CompletePercent));
         Assert.Equal((UserPlanStatus.Finish, 100m, 42m), items.Where(x => x.ItemId == s.Album.Courses[0].Id).Select(x => (x.Status, x.CompletePercent, x.ViewDuration)).Single());
+        // Finishing an item again counts it once.
         await FinishAsync(s.Album.Courses[0].Id);
         Assert.Equal(50m, (await ProgressAsync(s.StudentId)).Plans[0].CompletePercent);
 
+        // The plan's last item, finished twice: the finished plan counts once in the album.
         await FinishAsync(s.Album.ExamItems[0].Id);
         await FinishAsync(s.Album.ExamItems[0].Id);
         (album, plans, _) = await ProgressAsync(s.StudentId);
