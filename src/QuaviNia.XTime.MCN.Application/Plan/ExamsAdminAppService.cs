@@ -128,7 +128,7 @@ public class ExamsAdminAppService : MCNAppService, IExamsAdminAppService
         {
             Logger.LogError(ex, "获取用户计划失败");
 
-            throw ex;
+            throw;
         }
     }
 

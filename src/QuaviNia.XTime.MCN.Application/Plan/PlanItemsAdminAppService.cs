@@ -69,9 +69,8 @@ namespace QuaviNia.XTime.MCN.Plan
         /// <returns></returns>
         public virtual async Task<PlanItemsDto> GetAsync(Guid id)
         {
-            var response = new PlanItemsDto();
             var model = await _planItemsRepository.FirstOrDefaultAsync(x => x.Id == id);
-            response = ObjectMapper.Map<PlanItems, PlanItemsDto>(model);
+            var response = ObjectMapper.Map<PlanItems, PlanItemsDto>(model);
             var info = await _planItemInfosRepository.FirstOrDefaultAsync(x => x.PlanItemId == id);
             if (info is not null)
             {
@@ -110,9 +109,8 @@ namespace QuaviNia.XTime.MCN.Plan
         /// <param name="input"></param>
         public virtual async Task<PlanItemsCreateResponseDto> InsertAsync(PlanItemsCreateDto input)
         {
-            var response = new PlanItemsCreateResponseDto();
             var model = await _planItemsManager.CreateAsync(input.PlanId, input.Title, input.Code, input.Media, input.Synopsis, input.Type, input.Status, input.Sort, input.Content, false);
-            response = ObjectMapper.Map<PlanItems, PlanItemsCreateResponseDto>(model);
+            var response = ObjectMapper.Map<PlanItems, PlanItemsCreateResponseDto>(model);
             response.Content = input.Content;
             return response;
 
@@ -125,9 +123,8 @@ namespace QuaviNia.XTime.MCN.Plan
         /// <param name="input"></param>
         public virtual async Task<PlanItemsUpdateResponseDto> UpdateAsync(Guid id, PlanItemsUpdateDto input)
         {
-            var response = new PlanItemsUpdateResponseDto();
             var model = await _planItemsManager.UpdateAsync(id, input.Title, input.Code, input.Media, input.Synopsis, input.Status, input.Sort,input.Content, false);
-            response = ObjectMapper.Map<PlanItems, PlanItemsUpdateResponseDto>(model);
+            var response = ObjectMapper.Map<PlanItems, PlanItemsUpdateResponseDto>(model);
             response.Content = input.Content;
             return response;
         }
@@ -139,11 +136,10 @@ namespace QuaviNia.XTime.MCN.Plan
         /// <param name="status"></param>
         public virtual async Task<PlanItemsUpdateResponseDto> UpdateStatusAsync(Guid id, Status status)
         {
-            var response = new PlanItemsUpdateResponseDto();
             var model = await _planItemsRepository.FirstOrDefaultAsync(x => x.Id == id);
             model.SetStatus(status);
             model = await _planItemsRepository.UpdateAsync(model);
-            response = ObjectMapper.Map<PlanItems, PlanItemsUpdateResponseDto>(model);
+            var response = ObjectMapper.Map<PlanItems, PlanItemsUpdateResponseDto>(model);
             return response;
             
         }
@@ -155,8 +151,7 @@ namespace QuaviNia.XTime.MCN.Plan
         /// <returns></returns>
         public virtual async Task DeleteAsync(Guid id)
         {
-            var s = await _planItemsRepository.FirstOrDefaultAsync(x => x.Id == id);
-            var model = s as PlanItems;
+            var model = await _planItemsRepository.FirstOrDefaultAsync(x => x.Id == id);
             if (model == null)
             {
                 throw new DataNotExistsErrorException(nameof(id));

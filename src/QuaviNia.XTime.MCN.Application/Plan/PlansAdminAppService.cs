@@ -135,8 +135,7 @@ namespace QuaviNia.XTime.MCN.Plan
         /// <returns></returns>
         public virtual async Task DeleteAsync(Guid id)
         {
-            var s = await _plansRepository.FirstOrDefaultAsync(x => x.Id == id);
-            var model = s as Plans;
+            var model = await _plansRepository.FirstOrDefaultAsync(x => x.Id == id);
             if (model == null)
             {
                 throw new DataNotExistsErrorException(nameof(id));

@@ -45,7 +45,7 @@ namespace QuaviNia.XTime.MCN.Plan
             {
                 try
                 {
-                    await _userPlanAlbumsManager.CreateAsync(input.UserId, albumId, Enum.Plan.UserPlanStatus.NotActive, Convert.ToDecimal(0), false);
+                    await _userPlanAlbumsManager.CreateAsync(input.UserId, albumId, Enum.Plan.UserPlanStatus.NotActive, decimal.Zero, false);
                 }
                 catch (Exception)
                 {

@@ -53,7 +53,6 @@ namespace QuaviNia.XTime.MCN.Plan
         /// <returns></returns>
         public virtual async Task<PagedResultDto<UserPlanAlbumsPageResponseDto>> GetPageAsync(UserPlanAlbumsPageRequestDto input)
         {
-            var resultDto = new PagedResultDto<UserPlanAlbumsPageResponseDto>();
             var queryable = new PagedAndSortedResultRequestDto();
 
             queryable.MaxResultCount = input.PageSize;
@@ -98,7 +97,7 @@ namespace QuaviNia.XTime.MCN.Plan
                 Title = x.PlanAlbum.Title
             }).ToList();
 
-            resultDto = new PagedResultDto<UserPlanAlbumsPageResponseDto>(count, planAlbumList);
+            var resultDto = new PagedResultDto<UserPlanAlbumsPageResponseDto>(count, planAlbumList);
 
             return resultDto;
         }

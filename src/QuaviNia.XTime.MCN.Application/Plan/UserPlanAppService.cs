@@ -260,7 +260,7 @@ namespace QuaviNia.XTime.MCN.Plan
                     userPlanDto.UserPlanItems = planItems;
                 }
                 response.Data.UserPlan = userPlandtoList;
-                response.Data.IsStudy = userPlanAlbum == null ? false : true;
+                response.Data.IsStudy = userPlanAlbum != null;
 
                 response.Status = ResponseStatus.Success;
                 #endregion

@@ -144,7 +144,6 @@ public class UserPlanItemsAppService(IUserPlanItemsRepository userPlanItemsRepos
     [UnitOfWork]
     public async Task UpdateUserPlanItemStatusAsync(UserPlanItemStatusUpdateRequestDto input)
     {
-        var response = new UserPlanItemStatusUpdateResponseDto();
         var userId = CurrentUser.Id;
         var userPlanAlbumQueryable = await _userPlanAlbumsRepository.GetQueryableAsync().ConfigureAwait(false);
         var userPlanQueryable = await _userPlansRepository.GetQueryableAsync().ConfigureAwait(false);

@@ -252,7 +252,7 @@ namespace QuaviNia.XTime.MCN.Plan
                     
                     var planIdList = userPlanQueryable.Where(x => x.AlbumId == userPlanAlbum.AlbumId && x.UserId == input.UserId)
                         .Select(s => s.PlanId).AsEnumerable().IntersectBy(
-                        planQueryable.Where(x => x.Type == 0 || x.Type == PlanType.VIDEO)
+                        planQueryable.Where(x => x.Type == PlanType.EBook || x.Type == PlanType.VIDEO)
                         .Select(s => s.Id), x => x).ToList();
 
                     var userPlanInfos = userPlanQueryable.Where(s =>
@@ -507,14 +507,14 @@ namespace QuaviNia.XTime.MCN.Plan
                 {
                     //计划下已完成数量（若当前计划项完成后 已完成数量即为全部数量 则 修改用户计划的状态和百分比）
                     userPlanModel.Status = UserPlanStatus.Finish;
-                    userPlanModel.CompletePercent = (decimal)100;
+                    userPlanModel.CompletePercent = 100;
 
                     #region 专辑下的计划已完成数量
                     if (userPlanFinishCount + 1 == userPlanCount)
                     {
                         //专辑下的计划已完成数量（若当前计划完成后 已完成数量即为全部数量 则 修改用户专辑的状态和百分比）
                         userPlanAlbumModel.SetStatus(UserPlanStatus.Finish);
-                        userPlanAlbumModel.SetCompletePercent((decimal)100);
+                        userPlanAlbumModel.SetCompletePercent(100);
                     }
                     else
                     {

@@ -169,13 +169,13 @@ namespace QuaviNia.XTime.MCN.Plan
             {
                 throw new DataNotExistsErrorException(nameof(planItem));
             }
-            var planItemInfoList = (await(_planItemInfosRepository).GetQueryableAsync().ConfigureAwait(false)).Where(s => s.PlanItemId == input.Id).Select(s => new UserPlanItemInfoTeacherDto { PlanItemId = s.PlanItemId, Content = s.Content }).ToList();
+            var planItemInfoList = (await _planItemInfosRepository.GetQueryableAsync().ConfigureAwait(false)).Where(s => s.PlanItemId == input.Id).Select(s => new UserPlanItemInfoTeacherDto { PlanItemId = s.PlanItemId, Content = s.Content }).ToList();
             
             response.UserPlanItemInfos = planItemInfoList;
             
             if (planItem.Type == PlanItemType.Exam)
             {
-                var examList = (await _examsRepository.GetQueryableAsync().ConfigureAwait(false)).Where(s => s.PlanItemId == input.Id).OrderBy(s => s.Sort).ToList(); ;
+                var examList = (await _examsRepository.GetQueryableAsync().ConfigureAwait(false)).Where(s => s.PlanItemId == input.Id).OrderBy(s => s.Sort).ToList();
                 if (examList.Any())
                 {
                     var examsListDto = ObjectMapper.Map<List<Exams>, List<ExamTeacherDto>>(examList);

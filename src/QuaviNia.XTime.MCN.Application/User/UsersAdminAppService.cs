@@ -162,7 +162,6 @@ namespace QuaviNia.XTime.MCN.User
         [UnitOfWork]
         public async Task<StudentResponseDto> GetStudentAsync(Guid id)
         {
-            var response = new StudentResponseDto();
             var userinfos = await _userInfosRepository.GetListAsync(x => x.UserId == id).ConfigureAwait(false);
             var userInfos = userinfos.FirstOrDefault();
             if (userInfos == null)
@@ -217,9 +216,7 @@ namespace QuaviNia.XTime.MCN.User
 
             }
 
-            response = result;
-
-            return response;
+            return result;
         }
 
 

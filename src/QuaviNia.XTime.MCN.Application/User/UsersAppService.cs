@@ -59,8 +59,6 @@ namespace QuaviNia.XTime.MCN.User
         [UnitOfWork]
         public async Task<PagedResultDto<TeacherPageResponseDto>> GetTeacherPageAsync(TeacherPageRequestDto input)
         {
-            PagedResultDto<TeacherPageResponseDto> response = new PagedResultDto<TeacherPageResponseDto>();
-
             var users = await _identityUserRepository.GetListByNormalizedRoleNameAsync("MCNTEACHER");
 
             users = users.WhereIf(!string.IsNullOrEmpty(input.Keyword), x => x.UserName.Contains(input.Keyword) || x.Name?.Contains(input.Keyword) == true).ToList();
@@ -77,7 +75,7 @@ namespace QuaviNia.XTime.MCN.User
             }).ToList();
 
 
-            response = new PagedResultDto<TeacherPageResponseDto>()
+            var response = new PagedResultDto<TeacherPageResponseDto>()
             {
                 Items = list,
                 TotalCount = count
@@ -93,7 +91,6 @@ namespace QuaviNia.XTime.MCN.User
         [UnitOfWork]
         public async Task<StudentAppResponseDto> GetStudentAsync()
         {
-            StudentAppResponseDto response = new StudentAppResponseDto();
             if (CurrentUser.Id == null || CurrentUser.Id == Guid.Empty)
             {
                 throw new DataNotExistsErrorException(nameof(CurrentUser.Id));
@@ -144,9 +141,7 @@ namespace QuaviNia.XTime.MCN.User
             {
                 result.UserAddressInfo = ObjectMapper.Map<UserAddresses, UserAddressInfo>(userAddress);
             }
-            response = result;
-
-            return response;
+            return result;
         }
 
         /// <summary>

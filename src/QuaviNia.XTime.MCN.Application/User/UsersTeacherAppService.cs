@@ -64,8 +64,6 @@ public class UsersTeacherAppService : ApplicationService, IUsersTeacherAppServic
     [UnitOfWork]
     public async Task<PagedResultDto<StudentPageResponseDto>> GetStudentPageAsync(StudentPageRequestDto input)
     {
-        PagedResultDto<StudentPageResponseDto> response = new PagedResultDto<StudentPageResponseDto>();
-
         if (CurrentUser.Id == null || CurrentUser.Id == Guid.Empty)
         {
             throw new DataNotExistsErrorException(nameof(CurrentUser.Id));
@@ -156,8 +154,6 @@ public class UsersTeacherAppService : ApplicationService, IUsersTeacherAppServic
     [UnitOfWork]
     public async Task<StudentResponseDto> GetStudentAsync(Guid id)
     {
-        StudentResponseDto response = new StudentResponseDto();
-
         if (CurrentUser.Id == null || CurrentUser.Id == Guid.Empty)
         {
             throw new DataNotExistsErrorException(nameof(CurrentUser.Id));
@@ -244,9 +240,7 @@ public class UsersTeacherAppService : ApplicationService, IUsersTeacherAppServic
         }
 
 
-        response = result;
-
-        return response;
+        return result;
     }
 
 }
