@@ -33,7 +33,7 @@ namespace QuaviNia.XTime.MCN.Plan
         /// <param name="planAlbumsRepository"></param>
         /// <param name="planItemsManager"></param>
         /// <param name="userPlanAlbumsRepository"></param>
-        /// <param name="plansItemRepository"></param>
+        /// <param name="planItemsRepository"></param>
         /// <param name="planItemInfosRepository"></param>
         /// <param name="examsRepository"></param>
         /// <param name="examQuestionsRepository"></param>
@@ -43,7 +43,7 @@ namespace QuaviNia.XTime.MCN.Plan
             IPlanAlbumsRepository planAlbumsRepository,
             QuaviNia.XTime.MCN.Plan.Manager.PlanItemsManager planItemsManager,
             IUserPlanAlbumsRepository userPlanAlbumsRepository,
-            IPlanItemsRepository plansItemRepository,
+            IPlanItemsRepository planItemsRepository,
             IPlanItemInfosRepository planItemInfosRepository,
             IExamsRepository examsRepository,
             IExamQuestionsRepository examQuestionsRepository,
@@ -54,7 +54,7 @@ namespace QuaviNia.XTime.MCN.Plan
             _planAlbumsRepository = planAlbumsRepository;
             _planItemsManager = planItemsManager;
             _userPlanAlbumsRepository = userPlanAlbumsRepository;
-            _planItemsRepository = plansItemRepository;
+            _planItemsRepository = planItemsRepository;
             _planItemInfosRepository = planItemInfosRepository;
             _examsRepository = examsRepository;
             _examQuestionsRepository = examQuestionsRepository;

@@ -53,10 +53,10 @@ namespace QuaviNia.XTime.MCN.Plan
         /// <returns></returns>
         public virtual async Task<PagedResultDto<UserPlanAlbumsPageResponseDto>> GetPageAsync(UserPlanAlbumsPageRequestDto input)
         {
-            var queryable = new PagedAndSortedResultRequestDto();
+            var requestDto = new PagedAndSortedResultRequestDto();
 
-            queryable.MaxResultCount = input.PageSize;
-            queryable.SkipCount = input.GetSkipCount();
+            requestDto.MaxResultCount = input.PageSize;
+            requestDto.SkipCount = input.GetSkipCount();
 
             var userId = CurrentUser.Id;
 
@@ -84,7 +84,7 @@ namespace QuaviNia.XTime.MCN.Plan
 
             var count = query.Count();
             var queryableAlbumList = query
-                                     .PageBy(queryable);
+                                     .PageBy(requestDto);
 
             var planAlbumList = queryableAlbumList.Select(x => new UserPlanAlbumsPageResponseDto
             {
@@ -138,7 +138,7 @@ namespace QuaviNia.XTime.MCN.Plan
             var planAlbumsDto = new PlanAlbumsDto();
             planAlbumsDto.UserPlanAlbum = userPlanAlbum;
 
-            var PlanList = itemList.Select(x => new UserPlan
+            var planList = itemList.Select(x => new UserPlan
             {
                 CreateDate = x.UserPlan.CreateDate,
                 Day = x.Plan.Day,
@@ -156,7 +156,7 @@ namespace QuaviNia.XTime.MCN.Plan
                 CompletePercent = x.UserPlan.CompletePercent
             }).DistinctBy(x => x.Id).OrderByDescending(x => x.Sort).ToList();
 
-            PlanList.ForEach(x =>
+            planList.ForEach(x =>
             {
                 x.Items = itemList.Where(s => s.Plan.Id == x.Id)
                                   .Select(s => new UserPlanItemDto
@@ -173,7 +173,7 @@ namespace QuaviNia.XTime.MCN.Plan
                                   }).OrderByDescending(a => a.Sort).ToList();
             });
 
-            planAlbumsDto.Plans = PlanList;
+            planAlbumsDto.Plans = planList;
             return planAlbumsDto;
         }
         #endregion

@@ -78,15 +78,15 @@ namespace QuaviNia.XTime.MCN.Plan
             var queryableUserPlanAlbums = await _userPlanAlbumsRepository.GetQueryableAsync().ConfigureAwait(false);
             var queryableUserPlans = await _userPlansRepository.GetQueryableAsync().ConfigureAwait(false);
             var queryableUserPlanItems = await _userPlanItemsRepository.GetQueryableAsync().ConfigureAwait(false);
-            var quaryablePlanAlbums = await _planAlbumsRepository.GetQueryableAsync().ConfigureAwait(false);
+            var queryablePlanAlbums = await _planAlbumsRepository.GetQueryableAsync().ConfigureAwait(false);
             var queryablePlans = await _plansRepository.GetQueryableAsync().ConfigureAwait(false);
             var queryablePlanItems = await _planItemsRepository.GetQueryableAsync().ConfigureAwait(false);
 
-            var planAlbum =await AsyncExecuter.FirstOrDefaultAsync(quaryablePlanAlbums, a=>a.Id==id).ConfigureAwait(false);
-            var item = from userplanAlbum in queryableUserPlanAlbums
-                       join userPlan in queryableUserPlans on userplanAlbum.Id equals userPlan.UserPlanAlbumId
+            var planAlbum =await AsyncExecuter.FirstOrDefaultAsync(queryablePlanAlbums, a=>a.Id==id).ConfigureAwait(false);
+            var query = from userPlanAlbum in queryableUserPlanAlbums
+                       join userPlan in queryableUserPlans on userPlanAlbum.Id equals userPlan.UserPlanAlbumId
                        join plan in queryablePlans on userPlan.PlanId equals plan.Id
-                       where userplanAlbum.UserId == userId
+                       where userPlanAlbum.UserId == userId
                        where userPlan.AlbumId == id
                        join planItem in queryablePlanItems on plan.Id equals planItem.PlanId
                        join userPlanItem in queryableUserPlanItems on planItem.Id equals userPlanItem.ItemId
@@ -98,8 +98,8 @@ namespace QuaviNia.XTime.MCN.Plan
                            UserPlan = userPlan,
                            UserPlanItem = userPlanItem,
                        };
-            var itemList = item.ToList();
-            var UserPlans = itemList
+            var itemList = query.ToList();
+            var userPlans = itemList
                 .Select(x =>
                 new UserPlan
                 {
@@ -121,7 +121,7 @@ namespace QuaviNia.XTime.MCN.Plan
                 .DistinctBy(x => x.Id)
                 .OrderBy(x => x.Sort)
                 .ToList();
-            UserPlans.ForEach(x =>
+            userPlans.ForEach(x =>
             {
                 x.Items = itemList
                     .Where(s => s.Plan.Id == x.Id)
@@ -140,14 +140,14 @@ namespace QuaviNia.XTime.MCN.Plan
                     }
                     ).OrderByDescending(a=>a.Sort).ToList();
             });
-            var UserPlanAlbum = await AsyncExecuter.FirstAsync(queryableUserPlanAlbums, x => x.UserId == userId && x.AlbumId == id).ConfigureAwait(false);
+            var userPlanAlbumModel = await AsyncExecuter.FirstAsync(queryableUserPlanAlbums, x => x.UserId == userId && x.AlbumId == id).ConfigureAwait(false);
             var response = new UserPlanResponseDto
             {
                 UserId = input.UserId,
                 AlbumId = id,
-                CreateDate = UserPlanAlbum.CreateDate,
+                CreateDate = userPlanAlbumModel.CreateDate,
                 PlanAlbum = planAlbum,
-                Plans = UserPlans
+                Plans = userPlans
             };
 
             return response;

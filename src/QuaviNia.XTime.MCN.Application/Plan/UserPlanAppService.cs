@@ -147,9 +147,9 @@ namespace QuaviNia.XTime.MCN.Plan
 
 
                 #region 接数据组装
-                foreach (var temp in userPlanList)
+                foreach (var userTodayPlan in userPlanList)
                 {
-                    temp.PlanItems = joinPlanItemList.Where(s => s.PlanItem.PlanId == temp.Plan.Id)
+                    userTodayPlan.PlanItems = joinPlanItemList.Where(s => s.PlanItem.PlanId == userTodayPlan.Plan.Id)
                                                   .Select(x => new UserTodayPlanItemDto
                                                   {
                                                       CompletePercent = x.UserPlanItem == null ? 0 : x.UserPlanItem.CompletePercent,
@@ -163,7 +163,7 @@ namespace QuaviNia.XTime.MCN.Plan
                                                       ViewDuration = x.UserPlanItem == null ? 0 : x.UserPlanItem.ViewDuration
                                                   })
                                                   .ToList();
-                    response.Data.Add(temp);
+                    response.Data.Add(userTodayPlan);
                 }
                 response.Status = ResponseStatus.Success;
                 #endregion
@@ -207,7 +207,7 @@ namespace QuaviNia.XTime.MCN.Plan
                                      .Where(s => s.UserPlan.UserId == userId && s.UserPlan.AlbumId == input.AlbumId)
                                      .OrderBy(s => s.Plan.Sort);
 
-                var userPlandtoList = userPlanQuery.Select(s => new UserPlanDto
+                var userPlanDtoList = userPlanQuery.Select(s => new UserPlanDto
                 {
                     CompletePercent = s.UserPlan.CompletePercent,
                     Day = s.Plan.Day,
@@ -221,7 +221,7 @@ namespace QuaviNia.XTime.MCN.Plan
                 })
                            .ToList();
 
-                var planIdList = userPlandtoList.Select(s => s.Id);
+                var planIdList = userPlanDtoList.Select(s => s.Id);
 
                 var userPlanItemQuery = userPlanItemQueryable
                                           .Join(planItemQueryable,
@@ -251,7 +251,7 @@ namespace QuaviNia.XTime.MCN.Plan
                                                ViewDuration = x.UserPlanItem.ViewDuration
                                            })
                                            .ToList();
-                foreach (var userPlanDto in userPlandtoList)
+                foreach (var userPlanDto in userPlanDtoList)
                 {
                     var planItems = userPlanItemDtoList.Where(s => s.AlbumId == userPlanDto.AlbumId
                                                                 && s.PlanId == userPlanDto.Id)
@@ -259,7 +259,7 @@ namespace QuaviNia.XTime.MCN.Plan
                                                         .ToList();
                     userPlanDto.UserPlanItems = planItems;
                 }
-                response.Data.UserPlan = userPlandtoList;
+                response.Data.UserPlan = userPlanDtoList;
                 response.Data.IsStudy = userPlanAlbum != null;
 
                 response.Status = ResponseStatus.Success;

@@ -121,7 +121,7 @@ namespace QuaviNia.XTime.MCN.Plan
 
                     #region join联合查询
                     //查询符合专辑的计划信息
-                    var userPlanTdayInfoList = userPlanQueryable.Where(s =>
+                    var userPlanTodayInfoList = userPlanQueryable.Where(s =>
                         s.UserId == userId && s.AlbumId == userTodayPlanAlbumDto.AlbumId)
                         .Join(planQueryable, x => x.PlanId, y => y.Id, (x, y) => new { UserPlanModel = x, PlanModel = y })
                         .Where(x => x.PlanModel.StartAt <= input.NowTime && x.PlanModel.EndAt >= input.NowTime)
@@ -132,7 +132,7 @@ namespace QuaviNia.XTime.MCN.Plan
 
 
                     #region 【4】.1 遍历添加到专辑下
-                    foreach (var userTodayPlan in userPlanTdayInfoList)
+                    foreach (var userTodayPlan in userPlanTodayInfoList)
                     { //遍历添加UserPlans
                         var userTodayPlanDto = new UserTodayPlanTeacherDto
                         {

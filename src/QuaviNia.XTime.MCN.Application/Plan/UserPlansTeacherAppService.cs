@@ -116,14 +116,14 @@ namespace QuaviNia.XTime.MCN.Plan
             // 联表2
             var planItemsTemp = from planItem in planItems
                                 join userItem in userItems
-                                on new { UserId = userId, PlanItemId = planItem.Id } equals new { UserId = userItem.UserId, PlanItemId = userItem.ItemId } into tmp
-                                from a in tmp.DefaultIfEmpty()
-                                select new { PlanItem = planItem, UserPlanItem = a };
+                                on new { UserId = userId, PlanItemId = planItem.Id } equals new { UserId = userItem.UserId, PlanItemId = userItem.ItemId } into matchedUserItems
+                                from matchedUserItem in matchedUserItems.DefaultIfEmpty()
+                                select new { PlanItem = planItem, UserPlanItem = matchedUserItem };
             var planItemList = planItemsTemp.ToList();
-            foreach (var temp in response)
+            foreach (var userTodayPlan in response)
             {
                 // 将匹配到的章节加入到结果集中
-                temp.UserTodayPlanItems = planItemList.Where(x => x.PlanItem.PlanId == temp.Plan.Id).Select(x => new UserTodayPlanItemDto
+                userTodayPlan.UserTodayPlanItems = planItemList.Where(x => x.PlanItem.PlanId == userTodayPlan.Plan.Id).Select(x => new UserTodayPlanItemDto
                 {
                     CompletePercent = x.UserPlanItem == null ? 0m : x.UserPlanItem.CompletePercent,
                     Id = x.PlanItem.Id,

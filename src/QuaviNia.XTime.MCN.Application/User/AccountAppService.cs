@@ -27,7 +27,7 @@ namespace QuaviNia.XTime.MCN.User
       
         protected IdentityUserManager UserManager { get; }
         private readonly IIdentityRoleRepository _roleRepository;
-        private readonly IMysteryCodesAdminAppService _mysteryCodesPublicAppService;
+        private readonly IMysteryCodesAdminAppService _mysteryCodesAdminAppService;
 
         private readonly UserRelationshipsManager _userRelationshipsManager;
         private readonly IUserInfosRepository _userInfosRepository;
@@ -37,7 +37,7 @@ namespace QuaviNia.XTime.MCN.User
         public AccountAppService(IdentityUserManager userManager, 
             IIdentityRoleRepository roleRepository,
             IIdentityUserRepository userRepository,
-            IMysteryCodesAdminAppService mysteryCodesPublicAppService,
+            IMysteryCodesAdminAppService mysteryCodesAdminAppService,
         UserRelationshipsManager userRelationshipsManager,
 
             IDistributedCache<string> cache,
@@ -49,7 +49,7 @@ namespace QuaviNia.XTime.MCN.User
             _cache = cache;
             _roleRepository = roleRepository;
             _userRepository = userRepository;
-            _mysteryCodesPublicAppService = mysteryCodesPublicAppService;
+            _mysteryCodesAdminAppService = mysteryCodesAdminAppService;
             _userRelationshipsManager = userRelationshipsManager;
             _userInfosRepository= userInfosRepository;
             _httpContextAccessor = httpContextAccessor;
@@ -109,7 +109,7 @@ namespace QuaviNia.XTime.MCN.User
             var config = new List<MysteryCodesConfigDto>();
 
     
-            MysteryCodesCreateResponseDto userCodes = await _mysteryCodesPublicAppService.InsertAsync(new MysteryCodesCreateDto()
+            MysteryCodesCreateResponseDto userCodes = await _mysteryCodesAdminAppService.InsertAsync(new MysteryCodesCreateDto()
             {
                 UserId = user.Id,
                 Config = config,

@@ -73,7 +73,7 @@ namespace QuaviNia.XTime.MCN.User
             };
 
 
-            var query1 = (await _userInfosRepository
+            var studentQuery = (await _userInfosRepository
                  .GetQueryableAsync()
                  .ConfigureAwait(false))
                   .Join(
@@ -85,7 +85,7 @@ namespace QuaviNia.XTime.MCN.User
                        .Where(h => h.user.IsDeleted == false) // 添加 user.IsDeleted == false 的条件
                        .Select(h => new { h.userInfo, h.user });
 
-            var query = query1
+            var query = studentQuery
         .WhereIf(!string.IsNullOrEmpty(input.Keyword), x => x.userInfo.TeacherName.Contains(input.Keyword) ||
             x.userInfo.DouYinId.Contains(input.Keyword) ||
             x.userInfo.DouYinName.Contains(input.Keyword) ||
@@ -115,14 +115,14 @@ namespace QuaviNia.XTime.MCN.User
                 var planAlbums = await _planAlbumsRepository.GetListAsync(x => albumIds.Contains(x.Id)).ConfigureAwait(false);
                 foreach (var item in items)
                 {
-                    var tmepUserPlanAlbumIds = userPlanAlbums.Where(x => x.UserId == item.UserId).ToList();
-                    if (tmepUserPlanAlbumIds.Any())
+                    var studentUserPlanAlbums = userPlanAlbums.Where(x => x.UserId == item.UserId).ToList();
+                    if (studentUserPlanAlbums.Any())
                     {
-                        var userPlanAlbumIds = tmepUserPlanAlbumIds.Select(x => x.AlbumId).ToList();
-                        var tmepPlanAlbum = planAlbums.Where(x => userPlanAlbumIds.Contains(x.Id)).ToList();
-                        if (tmepPlanAlbum.Any())
+                        var userPlanAlbumIds = studentUserPlanAlbums.Select(x => x.AlbumId).ToList();
+                        var studentPlanAlbums = planAlbums.Where(x => userPlanAlbumIds.Contains(x.Id)).ToList();
+                        if (studentPlanAlbums.Any())
                         {
-                            item.Albums = ObjectMapper.Map<List<PlanAlbums>, List<Albums>>(tmepPlanAlbum);
+                            item.Albums = ObjectMapper.Map<List<PlanAlbums>, List<Albums>>(studentPlanAlbums);
                         }
                     }
                 }
@@ -130,18 +130,18 @@ namespace QuaviNia.XTime.MCN.User
                 var recommendUsers = await _userRelationshipsRepository.GetListAsync(x => userIds.Contains(x.UserId) && x.Layer == 1).ConfigureAwait(false);
                 if (recommendUsers.Any())
                 {
-                    var recommentUserIds = recommendUsers.Where(x => x.InviterId != Guid.Empty).Select(x => x.InviterId).ToList();
-                    if (recommentUserIds.Any())
+                    var recommendUserIds = recommendUsers.Where(x => x.InviterId != Guid.Empty).Select(x => x.InviterId).ToList();
+                    if (recommendUserIds.Any())
                     {
-                        var inviterUsers = await _usersRepository.GetListAsync(x => recommentUserIds.Contains(x.Id)).ConfigureAwait(false);
+                        var inviterUsers = await _usersRepository.GetListAsync(x => recommendUserIds.Contains(x.Id)).ConfigureAwait(false);
                         if (inviterUsers.Any())
                         {
                             items.ForEach(x =>
                             {
-                                var recommentUser = recommendUsers.Where(s => s.UserId == x.UserId).FirstOrDefault();
-                                if (recommentUser != null)
+                                var recommendUser = recommendUsers.Where(s => s.UserId == x.UserId).FirstOrDefault();
+                                if (recommendUser != null)
                                 {
-                                    var inviterUser = inviterUsers.Where(s => s.Id == recommentUser.InviterId).FirstOrDefault();
+                                    var inviterUser = inviterUsers.Where(s => s.Id == recommendUser.InviterId).FirstOrDefault();
                                     if (inviterUser != null)
                                     {
                                         x.InviterId = inviterUser.Id;
@@ -162,8 +162,8 @@ namespace QuaviNia.XTime.MCN.User
         [UnitOfWork]
         public async Task<StudentResponseDto> GetStudentAsync(Guid id)
         {
-            var userinfos = await _userInfosRepository.GetListAsync(x => x.UserId == id).ConfigureAwait(false);
-            var userInfos = userinfos.FirstOrDefault();
+            var userInfoList = await _userInfosRepository.GetListAsync(x => x.UserId == id).ConfigureAwait(false);
+            var userInfos = userInfoList.FirstOrDefault();
             if (userInfos == null)
             {
                 throw new DataNotExistsErrorException(nameof(userInfos));
@@ -203,7 +203,7 @@ namespace QuaviNia.XTime.MCN.User
             {
                 result.UserAddressInfo = ObjectMapper.Map<UserAddresses, UserAddressInfo>(userAddress);
             }
-            /// 查询分配账号
+            // 查询分配账号
             var userPlanAlbum = await _userPlanAlbumsRepository.GetListAsync(x => x.UserId == id).ConfigureAwait(false);
             if (userPlanAlbum != null)
             {
@@ -227,8 +227,8 @@ namespace QuaviNia.XTime.MCN.User
             {
                 throw new DataNotExistsErrorException(nameof(CurrentUser.Id));
             }
-            var userinfos = await _userInfosRepository.GetListAsync(x => x.UserId == id).ConfigureAwait(false);
-            var userInfos = userinfos.FirstOrDefault();
+            var userInfoList = await _userInfosRepository.GetListAsync(x => x.UserId == id).ConfigureAwait(false);
+            var userInfos = userInfoList.FirstOrDefault();
             if (userInfos == null)
             {
                 throw new DataNotExistsErrorException(nameof(userInfos));

@@ -167,8 +167,8 @@ public class UsersTeacherAppService : ApplicationService, IUsersTeacherAppServic
         }
 
         //UserInfo
-        var userInfoslist = await _userInfosRepository.GetListAsync(x => x.UserId == id && x.TeacherId == CurrentUser.Id).ConfigureAwait(false);
-        var userInfos = userInfoslist.FirstOrDefault();
+        var userInfoList = await _userInfosRepository.GetListAsync(x => x.UserId == id && x.TeacherId == CurrentUser.Id).ConfigureAwait(false);
+        var userInfos = userInfoList.FirstOrDefault();
         if (userInfos == null)
         {
             throw new DataNotExistsErrorException(nameof(userInfos));
